@@ -390,6 +390,21 @@ namespace AstroHybrid.App.Models
 
         [JsonPropertyName("renderScalePercent")]
         public int RenderScalePercent { get; set; } = 100;
+
+        /// <summary>Cheat values by CheatId name; a cheat never set reads as its off value.</summary>
+        [JsonPropertyName("cheats")]
+        public Dictionary<string, int> Cheats { get; set; }
+
+        public int GetCheat(CheatId id)
+        {
+            return Cheats != null && Cheats.TryGetValue(id.ToString(), out int value) ? value : CheatCatalog.OffValue(id);
+        }
+
+        public void SetCheat(CheatId id, int value)
+        {
+            Cheats ??= new Dictionary<string, int>();
+            Cheats[id.ToString()] = value;
+        }
     }
 
     public class InstallationManifest

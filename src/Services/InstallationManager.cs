@@ -262,6 +262,23 @@ namespace AstroHybrid.App.Services
         }
 
         /// <summary>
+        /// The files an installed game folder must hold. Setup writes AstroBot.exe; a release ships
+        /// the others.
+        /// </summary>
+        internal static readonly string[] RequiredFiles = {
+            "AstroBot.exe",
+            "kyty_gpu.dll",
+            "astrohybrid_host.dll",
+            "u59-preset.cmd",
+            "libs\\libc.prx",
+            "libs\\libkernel.prx",
+            "libs\\libScePad.prx",
+            "libs\\libSceAgc.prx",
+            "libs\\libSceAgcDriver.prx",
+            "libs\\libSceVideoOut.prx"
+        };
+
+        /// <summary>
         /// Verify installation exists and is valid
         /// </summary>
         public async Task<bool> VerifyInstallationAsync(string installPath)
@@ -272,20 +289,7 @@ namespace AstroHybrid.App.Services
             }
 
             // Any single missing entry makes the installation count as absent.
-            string[] requiredFiles = {
-                "AstroBot.exe",
-                "kyty_gpu.dll",
-                "astrohybrid_host.dll",
-                "u59-preset.cmd",
-                "libs\\libc.prx",
-                "libs\\libkernel.prx",
-                "libs\\libScePad.prx",
-                "libs\\libSceAgc.prx",
-                "libs\\libSceAgcDriver.prx",
-                "libs\\libSceVideoOut.prx"
-            };
-
-            foreach (var file in requiredFiles)
+            foreach (var file in RequiredFiles)
             {
                 if (!File.Exists(Path.Combine(installPath, file)))
                 {

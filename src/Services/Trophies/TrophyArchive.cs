@@ -1,5 +1,4 @@
 using System.Threading;
-using AstroHybrid.App.Services.Archives;
 
 namespace AstroHybrid.App.Services.Trophies
 {
