@@ -355,7 +355,7 @@ namespace AstroHybrid.App.Models
                 FrameGenTarget = 2;
             if (DlssQuality < 0 || DlssQuality > 3)
                 DlssQuality = 0;
-            if (Controller < 0 || Controller > 4)
+            if (Controller < 0 || Controller > Services.KeyBindings.KeyboardControllerIndex)
                 Controller = 0;
             if (ControllerPrompts < 0 || ControllerPrompts > 1)
                 ControllerPrompts = 0;

@@ -237,6 +237,9 @@ namespace AstroHybrid.App.Services
                     }
                 }
 
+                // The file is closed before it is hashed, which opens it again.
+                fileStream.Close();
+
                 // Verify hash if provided
                 state.DownloadProgress = 1;
                 state.DownloadStatus = $"Updating to {updateInfo.Version}... verifying download";
