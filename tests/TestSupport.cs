@@ -55,3 +55,36 @@ internal static class Stubs
         return destination;
     }
 }
+
+/// <summary>Launcher roots laid out like a release, and the files of a small game dump.</summary>
+internal static class Release
+{
+    /// <summary>The runtime files a release ships in Build/RunHybrid and the stand-ins under their names.</summary>
+    public static string Lay(TempRoot root)
+    {
+        foreach (var file in InstallationManager.RequiredFiles.Where(f => f != "AstroBot.exe"))
+            root.Write(System.IO.Path.Combine("Build", "RunHybrid", file), "shipped runtime file");
+        Stubs.Install("anyps5", root.Combine("Tools", "AnyPS5", "anyps5.exe"));
+        Stubs.Install("astrobot", root.Combine("Tools", "AnyPS5", "astrobot"));
+        Stubs.Install("ps5pkgx", PackageReader.ToolPath(root.Path));
+        return root.Combine("Build", "RunHybrid");
+    }
+
+    public const string Param = """{"titleId":"PPSA21567","contentVersion":"01.019.000","localizedParameters":{"defaultLanguage":"en-US","en-US":{"titleName":"ASTRO BOT"}}}""";
+
+    /// <summary>A dump's files by relative path ('/' separated): eboot.bin, sce_sys, sce_module, data.</summary>
+    public static Dictionary<string, string> GameFiles(string param = Param) => new()
+    {
+        ["eboot.bin"] = "eboot of the test game",
+        ["sce_sys/param.json"] = param,
+        ["sce_module/libgame.prx"] = "module",
+        ["data/level1.bin"] = "level data",
+    };
+
+    /// <summary>Writes the files as a dump folder and returns it.</summary>
+    public static string Dump(TempRoot root, string folder, Dictionary<string, string> files = null)
+    {
+        foreach (var file in files ?? GameFiles()) root.Write(System.IO.Path.Combine(folder, file.Key), file.Value);
+        return root.Combine(folder);
+    }
+}
