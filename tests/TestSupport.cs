@@ -1,5 +1,10 @@
 using AstroHybrid.App.Services;
 
+// Tests write stand-in executables and start processes: run one at a time, so no process is
+// forked while another test still holds a freshly written executable open (Linux refuses to
+// start a file open for writing).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace AstroHybrid.Tests;
 
 /// <summary>A fresh temporary folder, removed again on Dispose.</summary>
