@@ -80,6 +80,22 @@ public class SetupTests
     }
 
     [Fact]
+    public async Task SetupFromADumpWhoseDataIsApp0Zar_ReadsTheDataFromThatArchive()
+    {
+        using var root = new TempRoot();
+        string runHybrid = Release.Lay(root);
+        var files = Release.GameFiles();
+        files.Remove("data/level1.bin");
+        files["app0.zar"] = "game data archive";
+        string dump = Release.Dump(root, "dump", files);
+
+        await new GameSetup(root.Path).RunAsync(dump, null);
+
+        Assert.Equal(Path.Combine(dump, "app0.zar"), GameSetup.ReadApp0Image(runHybrid));
+        Assert.True((await new InstallationManager(root.Path).GetInstallationStateAsync()).IsInstalled);
+    }
+
+    [Fact]
     public async Task RepairAndRebuild_ConvertAgain_AndAMovedDumpIsNamed()
     {
         using var root = new TempRoot();
