@@ -1,0 +1,12 @@
+using System.Windows.Controls;
+
+namespace AstroHybrid.App.Views
+{
+    public partial class InstallationPage : UserControl
+    {
+        public InstallationPage()
+        {
+            InitializeComponent();
+        }
+    }
+}
