@@ -28,10 +28,18 @@ public class LaunchTests
         {
             Size = 3, Fullscreen = false, WindowSize = 3, Language = 4, SkipIntro = true, Gpu = 1,
             TrophyNotificationPosition = "bottom_left", TrophyNotificationDuration = 7,
+            FrameGenMode = 1, FsrFrameGen = true,
         };
         var launcher = new LauncherService(root.Path);
+        // A PC with two cards, the second chosen; one with the same cards where a saved index is stale.
+        HardwareInfo TwoCards(int chosen)
+        {
+            var hardware = new HardwareInfo { Gpus = { new GpuAdapter { Name = "AMD Radeon RX 7800 XT" }, new GpuAdapter { Name = "AMD Radeon RX 6600" } } };
+            hardware.SelectGpu(chosen);
+            return hardware;
+        }
 
-        Assert.Equal(0, await launcher.LaunchGameAsync(settings, new HardwareInfo { GpuVendor = "AMD" }));
+        Assert.Equal(0, await launcher.LaunchGameAsync(settings, TwoCards(settings.Gpu)));
         var seen = OutLog(root);
         Assert.Contains("AstroBot started with arguments: -skipIntro", seen);
         foreach (string expected in new[]
@@ -40,12 +48,17 @@ public class LaunchTests
             "KYTY_GPU_WINDOW_WIDTH=1280", "KYTY_GPU_WINDOW_HEIGHT=720", "KYTY_GPU_FULLSCREEN=0",
             "ASTROHYBRID_LANGUAGE=4", "ASTROHYBRID_TROPHY_POSITION=bottom_left", "ASTROHYBRID_TROPHY_DURATION=7",
             "ANYPS5_GPU=1", "ASTROHYBRID_ASYNC_VULKAN_STAGING=1", "ASTROHYBRID_RUMBLE=70", "ASTROHYBRID_SWITCH_FLOOR=67",
+            // NVIDIA frame generation is on, so AMD's stays off as the Graphics page shows it.
+            "ASTROHYBRID_FRAME_GEN_MODE=1", "ASTROHYBRID_FSR_FRAME_GEN=0",
         })
             Assert.Contains(expected, seen);
 
         // The data is no longer reachable: the game stops, and the hint the player is shown names the cause.
+        // The card index saved on another PC is not handed on: the renderer picks the card.
         Directory.Delete(root.Combine("Build", "RunHybrid", "app0", "data"), true);
-        Assert.NotEqual(0, await launcher.LaunchGameAsync(settings, null));
+        settings.Gpu = 4;
+        Assert.NotEqual(0, await launcher.LaunchGameAsync(settings, TwoCards(settings.Gpu)));
+        Assert.DoesNotContain(OutLog(root), line => line.Contains("ANYPS5_GPU"));
         string log = MainWindowViewModel.ReadCrashLogSample(root.Combine("Logs", "hybrid-run.err.log"));
         Assert.Contains("param.json", MainWindowViewModel.HintFromLog(log, settings.GameVersion, out _));
     }
