@@ -446,7 +446,7 @@ namespace AstroHybrid.App.Services
             var currentProcessId = Process.GetCurrentProcess().Id;
             var sourcePath = EscapePowerShellString(extractDir);
             var targetPath = EscapePowerShellString(appDir);
-            var launcherPath = EscapePowerShellString(Assembly.GetExecutingAssembly().Location);
+            var launcherPath = EscapePowerShellString(Environment.ProcessPath);
             var tempPath = EscapePowerShellString(_tempDirectory);
             var script = $@"
 $ErrorActionPreference = 'Stop'

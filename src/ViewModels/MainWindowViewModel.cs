@@ -293,6 +293,8 @@ namespace AstroHybrid.App.ViewModels
                     {
                         await _installationManager.RepairAsync();
                         InstallationState = await _installationManager.GetInstallationStateAsync();
+                        // The repair saved the dump's version and manifest to the file.
+                        Settings = _settingsManager.Load();
                         StatusMessage = "Ready";
                     }
                     catch (Exception ex) { StatusMessage = "Conversion failed: " + ex.Message; }
@@ -374,6 +376,8 @@ namespace AstroHybrid.App.ViewModels
             // so the save is explicit.
             _settingsManager.Save(Settings);
             StatusMessage = "Applied best settings for this PC";
+            // The fields changed in place, so the pages are told to read them again.
+            OnPropertyChanged("Settings");
         }
 
         /// <summary>
@@ -456,6 +460,8 @@ namespace AstroHybrid.App.ViewModels
             // The same collection is cleared and refilled, so bindings to it stay attached.
             Controllers.Clear();
             foreach (var c in detected) Controllers.Add(c);
+            // The pages reading from the list (the recommended controller) are told it changed.
+            OnPropertyChanged("Controllers");
         }
 
         /// <summary>
@@ -553,6 +559,8 @@ namespace AstroHybrid.App.ViewModels
                 if (success)
                 {
                     InstallationState = await _installationManager.GetInstallationStateAsync();
+                    // The repair saved the dump's version and manifest to the file; IsLoading keeps this from saving.
+                    Settings = _settingsManager.Load();
                     StatusMessage = "Repair complete";
                 }
                 else StatusMessage = "Repair failed";
@@ -579,6 +587,8 @@ namespace AstroHybrid.App.ViewModels
                 if (success)
                 {
                     InstallationState = await _installationManager.GetInstallationStateAsync();
+                    // The rebuild saved the dump's version and manifest to the file; IsLoading keeps this from saving.
+                    Settings = _settingsManager.Load();
                     StatusMessage = "Rebuild complete";
                 }
                 else StatusMessage = "Rebuild failed";
@@ -626,9 +636,8 @@ namespace AstroHybrid.App.ViewModels
                     {
                         await _installationManager.UninstallAsync();
                         InstallationState = await _installationManager.GetInstallationStateAsync();
-                        // Clearing FirstRunComplete makes setup run again on the next start.
-                        Settings.FirstRunComplete = false;
-                        _settingsManager.Save(Settings);
+                        // The uninstall cleared FirstRunComplete in the file, so setup runs again on the next start.
+                        Settings = _settingsManager.Load();
                         StatusMessage = "Uninstall complete. Run setup to reinstall.";
                     }
                     catch (Exception ex) { StatusMessage = "Uninstall error: " + ex.Message; }
@@ -758,6 +767,8 @@ namespace AstroHybrid.App.ViewModels
             if (UpdateState.LatestUpdate != null)
             {
                 _updateService?.IgnoreVersion(UpdateState.LatestUpdate.Version);
+                // The window's copy too, or its next save writes the version away again.
+                Settings.IgnoredUpdateVersion = UpdateState.LatestUpdate.Version;
                 ShowUpdateNotification = false;
                 UpdateState.IgnoredVersion = UpdateState.LatestUpdate.Version;
                 // Moving the update into IgnoredUpdate keeps it downloadable on request and makes
