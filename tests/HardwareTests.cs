@@ -44,6 +44,17 @@ public class HardwareTests
     }
 
     [Fact]
+    public void GameControllers_AreKnownByTheirIds_NotTheirTranslatedName()
+    {
+        // A DualSense's HID pad, a HID keyboard, a device WMI gives no ids for.
+        Assert.True(ControllerDetector.IsGameController(new[] { @"HID\VID_054C&PID_0CE6&REV_0100&MI_03", @"HID\VID_054C&PID_0CE6&MI_03" },
+            new[] { "HID_DEVICE_SYSTEM_GAME", "HID_DEVICE_UP:0001_U:0005", "HID_DEVICE" }));
+        Assert.False(ControllerDetector.IsGameController(new[] { @"HID\VID_046D&PID_C31C&MI_00" },
+            new[] { "HID_DEVICE_SYSTEM_KEYBOARD", "HID_DEVICE_UP:0001_U:0006", "HID_DEVICE" }));
+        Assert.False(ControllerDetector.IsGameController(null, null));
+    }
+
+    [Fact]
     public void CardChoice_AutomaticTakesTheDiscreteCard_AnIndexSwitchesEveryFact_OutOfRangeChangesNothing()
     {
         var uhd = new GpuAdapter { Name = Uhd, IsIntegrated = true, VramMb = 128 };

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace AstroHybrid.App.Services
@@ -9,11 +11,21 @@ namespace AstroHybrid.App.Services
         public List<ControllerInfo> DetectControllers()
         {
             var controllers = new List<ControllerInfo>();
-            // HID pads show as "HID-compliant game controller"; Xbox pads on their own driver as
-            // "Xbox 360 Controller for Windows", "Xbox Controller" and the like.
-            foreach (var device in HardwareDetector.Query("SELECT DeviceID FROM Win32_PnPEntity WHERE Name LIKE '%game controller%' OR Name LIKE '%Xbox%Controller%'"))
-                controllers.Add(new ControllerInfo { Type = TypeOf(device["DeviceID"]?.ToString() ?? "") });
+            // HID pads are known by their ids, since their name ("HID-compliant game controller")
+            // is translated; Xbox pads on their own driver by the name "Xbox 360 Controller for
+            // Windows", "Xbox Controller" and the like.
+            foreach (var device in HardwareDetector.Query("SELECT DeviceID, Name, HardwareID, CompatibleID FROM Win32_PnPEntity WHERE DeviceID LIKE 'HID%' OR Name LIKE '%Xbox%Controller%'"))
+                if (IsGameController(device["HardwareID"] as string[], device["CompatibleID"] as string[])
+                    || Regex.IsMatch(device["Name"]?.ToString() ?? "", "Xbox.*Controller", RegexOptions.IgnoreCase))
+                    controllers.Add(new ControllerInfo { Type = TypeOf(device["DeviceID"]?.ToString() ?? "") });
             return controllers;
+        }
+
+        /// <summary>A HID game pad or joystick: HID_DEVICE_SYSTEM_GAME among its hardware or compatible ids.</summary>
+        internal static bool IsGameController(string[] hardwareIds, string[] compatibleIds)
+        {
+            return (hardwareIds ?? new string[0]).Concat(compatibleIds ?? new string[0])
+                .Contains("HID_DEVICE_SYSTEM_GAME", StringComparer.OrdinalIgnoreCase);
         }
 
         /// <summary>

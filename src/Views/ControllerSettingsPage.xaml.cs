@@ -68,6 +68,18 @@ namespace AstroHybrid.App.Views
             CaptureHint.Text = "";
         }
 
+        /// <summary>
+        /// "Custom..." (the last entry) opens the strength row: the view model keeps the preset
+        /// selected until a value is typed there, and the row's binding to IsCustomRumble takes
+        /// over again at the next change.
+        /// </summary>
+        private void OnRumbleSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            var combo = (ComboBox)sender;
+            if (e.AddedItems.Count > 0 && Equals(e.AddedItems[0], combo.Items[combo.Items.Count - 1]))
+                CustomRumbleRow.SetCurrentValue(VisibilityProperty, Visibility.Visible);
+        }
+
         private void OnRefreshControllers(object sender, RoutedEventArgs e) => ViewModel.RefreshControllers();
     }
 }
