@@ -1,7 +1,9 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
+using AstroHybrid.App.Models;
 using AstroHybrid.App.Services;
+using AstroHybrid.App.ViewModels;
 
 namespace AstroHybrid.Tests;
 
@@ -118,6 +120,9 @@ public class SetupTests
         Directory.Move(dump, moved);
         Assert.Contains(dump, GameSetup.DescribeBrokenGameLink(runHybrid));
         Assert.False((await manager.GetInstallationStateAsync()).IsInstalled);
+        // A rebuild that cannot find the dump leaves the installed game as it was.
+        await Assert.ThrowsAsync<InvalidOperationException>(() => manager.RebuildAsync());
+        Assert.Contains("# eboot-sha256: ", File.ReadAllText(exe));
         SaveDumpPath(root, moved);
         await manager.RepairAsync();
         Assert.Null(GameSetup.DescribeBrokenGameLink(runHybrid));
@@ -154,6 +159,40 @@ public class SetupTests
         SaveDumpPath(root, dump);
         error = await Assert.ThrowsAsync<InvalidOperationException>(() => new InstallationManager(root.Path).RepairAsync());
         Assert.Contains("development install", error.Message);
+    }
+
+    [Fact]
+    public async Task SetupWizard_InstallsAndSavesTheValidatedSource_WhenThePathIsChangedMeanwhile()
+    {
+        using var root = new TempRoot();
+        Release.Lay(root);
+        string dump = Release.Dump(root, "dump");
+        var wizard = new SetupWizardViewModel(root.Path, null) { GameDumpPath = dump };
+        wizard.GameInfo = new GameInfo { Path = dump, IsValid = true, TitleId = "PPSA21567", Version = "01.019.000" };
+
+        wizard.InstallCommand.Execute(null);
+        wizard.GameDumpPath = root.Combine("elsewhere");
+        while (wizard.IsInstalling) await Task.Delay(50);
+
+        Assert.False(wizard.ShowError, wizard.ValidationError);
+        var saved = new SettingsManager(root.Path).Load();
+        Assert.Equal((dump, "01.019.000", true), (saved.GameDumpPath, saved.GameVersion, saved.FirstRunComplete));
+    }
+
+    [Fact]
+    public async Task DevelopmentBuild_FindsItsPrerequisitesUnderTheLauncherRoot()
+    {
+        using var root = new TempRoot();
+        foreach (string library in new[] { "libc.prx", "libkernel.prx", "libScePad.prx", "libAstroHybridHost.prx" })
+            root.Write(Path.Combine("Build", "anyps5", "core", "libs", "libs", library), "library");
+        root.Write(Path.Combine("build", "kyty-gpu", "kyty_gpu.dll"), "gpu");
+        root.Write(Path.Combine("source", "kyty", "src", "hybrid", "kytyGpuNids.inc"), "nids");
+        var build = new BuildManager(root.Path);
+        var errors = new List<string>();
+        build.ErrorOccurred += errors.Add;
+
+        Assert.False(await build.BuildRunHybridAsync(root.Combine("dump")));
+        Assert.Equal(new[] { "Build script not found: " + root.Combine("Tools", "hybrid", "make_run_hybrid.py") }, errors);
     }
 
     public const string OtherRegion = """{"titleId":"PPSA99999","localizedParameters":{"ja-JP":{"titleName":"アストロボット"},"en-US":{"titleName":"ASTRO BOT™"}}}""";

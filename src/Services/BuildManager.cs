@@ -146,12 +146,12 @@ public class BuildManager
             if (!File.Exists(Path.Combine(anypsLibs, f))) return false;
         }
 
-        var kytyDlls = new[] { @"E:\AstroHybrid-Work\build\kyty-gpu-pgo\kyty_gpu.dll", @"E:\AstroHybrid-Work\build\kyty-gpu\kyty_gpu.dll" };
+        var kytyDlls = new[] { Path.Combine(_rootDirectory, "build", "kyty-gpu-pgo", "kyty_gpu.dll"), Path.Combine(_rootDirectory, "build", "kyty-gpu", "kyty_gpu.dll") };
         bool hasDll = false;
         foreach (var d in kytyDlls) { if (File.Exists(d)) { hasDll = true; break; } }
         if (!hasDll) return false;
 
-        var nidsFile = @"E:\AstroHybrid-Work\source\kyty\src\hybrid\kytyGpuNids.inc";
+        var nidsFile = Path.Combine(_rootDirectory, "source", "kyty", "src", "hybrid", "kytyGpuNids.inc");
         if (!File.Exists(nidsFile)) return false;
 
         return true;
@@ -183,7 +183,7 @@ public class BuildManager
         {
             if (!string.IsNullOrEmpty(e.Data))
             {
-                outputLines.Add(e.Data);
+                lock (outputLines) outputLines.Add(e.Data);
                 ProgressChanged?.Invoke(e.Data);
             }
         };
@@ -191,7 +191,7 @@ public class BuildManager
         {
             if (!string.IsNullOrEmpty(e.Data))
             {
-                outputLines.Add($"[ERR] {e.Data}");
+                lock (outputLines) outputLines.Add($"[ERR] {e.Data}");
                 ProgressChanged?.Invoke($"[ERR] {e.Data}");
             }
         };

@@ -492,7 +492,7 @@ namespace AstroHybrid.App.Services
         /// <summary>
         /// Deletes an earlier generated copy only while it still hashes to its ledger entry. An
         /// edited copy is kept and its entry dropped, so from then on it is treated as the user's
-        /// file. With no entry, a missing file or a link, nothing changes.
+        /// file. With no entry, a missing, linked or unreadable file, nothing changes.
         /// </summary>
         private static void RemoveGenerated(string destination, string relative, Dictionary<string, string> manifest,
             SyncResult result, Action<string> log)
@@ -506,7 +506,12 @@ namespace AstroHybrid.App.Services
             {
                 return;
             }
-            if (!string.Equals(HashFile(destination), recordedHash, StringComparison.OrdinalIgnoreCase))
+            string hash = HashFile(destination);
+            if (hash == null)
+            {
+                return;
+            }
+            if (!string.Equals(hash, recordedHash, StringComparison.OrdinalIgnoreCase))
             {
                 manifest.Remove(relative);
                 return;
@@ -800,12 +805,27 @@ namespace AstroHybrid.App.Services
             }
         }
 
+        /// <summary>
+        /// Null when the file cannot be read (locked by another program or denied). Null matches
+        /// no ledger hash, so such a file is neither overwritten nor removed this run.
+        /// </summary>
         private static string HashFile(string path)
         {
-            using (FileStream stream = File.OpenRead(path))
-            using (SHA256 sha256 = SHA256.Create())
+            try
             {
-                return Hex(sha256.ComputeHash(stream));
+                using (FileStream stream = File.OpenRead(path))
+                using (SHA256 sha256 = SHA256.Create())
+                {
+                    return Hex(sha256.ComputeHash(stream));
+                }
+            }
+            catch (Exception ex)
+            {
+                if (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    return null;
+                }
+                throw;
             }
         }
 

@@ -500,11 +500,15 @@ namespace AstroHybrid.App.Services
         public async Task<bool> RebuildAsync(IProgress<SetupStep>? progress = null)
         {
             string installPath = Path.Combine(_rootDirectory, "Build", "RunHybrid");
+            // Without the saved dump or on a development install, repair refuses before it
+            // touches the folder, so nothing is deleted for it either.
+            if (!GameSource.Exists(_settingsManager.Load().GameDumpPath) || !new GameSetup(_rootDirectory).IsReleaseLayout)
+                return await RepairAsync(progress);
             await Task.Run(() =>
             {
                 // The running-game check must come before deletion. Artifacts are removed before
-                // repair so no stale executable survives. If repair then throws, the folder lacks
-                // AstroBot.exe and verification reports it absent.
+                // repair so no stale executable survives. If the conversion then fails, the folder
+                // lacks AstroBot.exe and verification reports it absent.
                 EnsureGameNotRunning(installPath);
                 ClearStaleBuildArtifacts(installPath);
             });

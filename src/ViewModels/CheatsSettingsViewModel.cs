@@ -62,7 +62,7 @@ namespace AstroHybrid.App.ViewModels
             {
                 var title = _mainViewModel.Settings.GameTitleId;
                 // Ordinal, case-insensitive comparison. Any other title gets the generic message.
-                if (!string.Equals(title, "PPSA21564", StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(title, CheatCatalog.VerifiedTitleId, StringComparison.OrdinalIgnoreCase))
                     return "Not available in this build.";
                 return "Not verified for this game version. Update to PPSA21567 01.019.000.";
             }

@@ -426,8 +426,10 @@ namespace AstroHybrid.App.ViewModels
             Settings.Gpu = -1;
             HardwareInfo.SelectGpu(-1);
             // Recomputed after the GPU selection returns to automatic, because the selected GPU's
-            // VRAM and RTX series feed the upscaler, frame generation and latency values.
+            // VRAM and RTX series feed the resolution tier, upscaler, frame generation and latency
+            // values.
             preset = PickBestSettings(HardwareInfo);
+            Settings.Size = preset.Size;
             Settings.UpscaleAuto = true;
             Settings.FrameGenAuto = true;
             Settings.Upscale = preset.Upscale;

@@ -309,6 +309,10 @@ public class SetupWizardViewModel : ViewModelBase
     private async System.Threading.Tasks.Task InstallAsync()
     {
         if (GameInfo?.IsValid != true) return;
+        // The path and its validation are taken now: the path box stays editable while installing,
+        // and a change there clears GameInfo.
+        var gameDumpPath = GameDumpPath;
+        var gameInfo = GameInfo;
 
         IsInstalling = true;
         ShowError = false;
@@ -329,12 +333,12 @@ public class SetupWizardViewModel : ViewModelBase
                     ProgressPercent = p.Percent;
                     StatusMessage = p.Message;
                 });
-                await setup.RunAsync(GameDumpPath, progress);
+                await setup.RunAsync(gameDumpPath, progress);
                 success = true;
             }
             else
             {
-                success = await _buildManager.BuildRunHybridAsync(GameDumpPath);
+                success = await _buildManager.BuildRunHybridAsync(gameDumpPath);
             }
 
             if (success)
@@ -342,9 +346,9 @@ public class SetupWizardViewModel : ViewModelBase
                 // Loads the saved settings and overwrites only these fields, so other settings
                 // survive. Nothing is saved on failure.
                 var settings = _settingsManager.Load();
-                settings.GameDumpPath = GameDumpPath;
-                settings.GameVersion = GameInfo.Version;
-                settings.GameTitleId = GameInfo.TitleId;
+                settings.GameDumpPath = gameDumpPath;
+                settings.GameVersion = gameInfo.Version;
+                settings.GameTitleId = gameInfo.TitleId;
                 settings.FirstRunComplete = true;
                 settings.ApplyBestOnStart = true;
                 _settingsManager.Save(settings);

@@ -13,12 +13,13 @@ public static class TrophySoundPlayer
     private const uint SndMemory = 0x0004;
 
     /// <summary>
-    /// Holds a reference to the buffer while the asynchronous PlaySound may still be reading it.
+    /// Pins the buffer while the asynchronous PlaySound may still be reading it, so no garbage
+    /// collection moves it. Freed once the next play has replaced the sound.
     /// </summary>
-    private static byte[] _playing;
+    private static GCHandle _playing;
 
     [DllImport("winmm.dll", EntryPoint = "PlaySound")]
-    private static extern bool PlaySound(byte[] sound, IntPtr module, uint flags);
+    private static extern bool PlaySound(IntPtr sound, IntPtr module, uint flags);
 
     public static void Play(int volumePercent)
     {
@@ -28,10 +29,12 @@ public static class TrophySoundPlayer
             byte[] wav = TrophyChime.Wav(volumePercent);
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                _playing = wav;
+                var previous = _playing;
+                _playing = GCHandle.Alloc(wav, GCHandleType.Pinned);
                 // SndNoDefault stops the system default sound from playing when the data cannot be
                 // played.
-                PlaySound(wav, IntPtr.Zero, SndAsync | SndMemory | SndNoDefault);
+                PlaySound(_playing.AddrOfPinnedObject(), IntPtr.Zero, SndAsync | SndMemory | SndNoDefault);
+                if (previous.IsAllocated) previous.Free();
                 return;
             }
             // The same temp file is overwritten on every play.
