@@ -257,20 +257,20 @@ public class SetupTests
             nodes[index][2] = (uint)children.Count;
             foreach (string child in children)
             {
-                uint name = (uint)names.Length;
+                uint nameOffset = (uint)names.Length;
                 byte[] nameBytes = Encoding.UTF8.GetBytes(child);
                 names.WriteByte((byte)nameBytes.Length);
                 names.Write(nameBytes);
                 if (files.TryGetValue(prefix + child, out string text))
                 {
                     byte[] content = Encoding.UTF8.GetBytes(text);
-                    nodes.Add(new[] { 0x80000000 | name, (uint)data.Length, (uint)content.Length, 0u });
+                    nodes.Add(new[] { 0x80000000 | nameOffset, (uint)data.Length, (uint)content.Length, 0u });
                     data.Write(content);
                 }
                 else
                 {
                     folders.Enqueue((prefix + child + "/", nodes.Count));
-                    nodes.Add(new[] { name, 0u, 0u, 0u });
+                    nodes.Add(new[] { nameOffset, 0u, 0u, 0u });
                 }
             }
         }

@@ -16,7 +16,7 @@ public class TrophyTests
     {
         int tableStart = 64 + 32, dataStart = tableStart + entries.Length * 64;
         var package = new byte[dataStart + entries.Sum(e => e.Data.Length)];
-        BinaryPrimitives.WriteUInt32BigEndian(package, 0xB228C60A);
+        BinaryPrimitives.WriteUInt32BigEndian(package, UcpReader.Magic);
         BinaryPrimitives.WriteUInt32BigEndian(package.AsSpan(4), 1);
         BinaryPrimitives.WriteUInt64BigEndian(package.AsSpan(8), (ulong)package.Length);
         BinaryPrimitives.WriteUInt32BigEndian(package.AsSpan(16), (uint)entries.Length);

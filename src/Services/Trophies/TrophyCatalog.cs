@@ -94,8 +94,8 @@ namespace AstroHybrid.App.Services.Trophies
         public TrophyCatalog(IReadOnlyList<TrophyRow> rows)
         {
             Rows = rows;
-            // Grade values index the five-slot arrays, so each must lie in 0..4.
             Summary = new TrophySummary { Total = rows.Count, Unlocked = rows.Count(r => r.Unlocked) };
+            // Grade values index the five-slot arrays, so each must lie in 0..4.
             foreach (var row in rows)
             {
                 Summary.GradeTotals[(int)row.Grade]++;
@@ -114,9 +114,9 @@ namespace AstroHybrid.App.Services.Trophies
             var rows = new List<TrophyRow>();
             foreach (var definition in package.Trophies)
             {
-                // A platinum shows no progress count of its own.
                 var unlocked = progress.Unlocks.TryGetValue(definition.Id, out var unlockedAt);
                 ulong? progressValue = null;
+                // A platinum shows no progress count of its own.
                 ulong? target = definition.Progressive && definition.Grade != TrophyGrade.Platinum
                     ? definition.Target
                     : (ulong?)null;
@@ -172,8 +172,8 @@ namespace AstroHybrid.App.Services.Trophies
                     query = query.OrderBy(r => r.Masked).ThenBy(r => r.DisplayName, StringComparer.CurrentCultureIgnoreCase).ThenBy(r => r.Id);
                     break;
                 case TrophySort.Grade:
-                    // Grade value 0 is ranked as 9, after every other grade.
-                    query = query.OrderBy(r => (int)r.Grade == 0 ? 9 : (int)r.Grade).ThenBy(r => r.Id);
+                    // Unknown is ranked as 9, after every other grade.
+                    query = query.OrderBy(r => r.Grade == TrophyGrade.Unknown ? 9 : (int)r.Grade).ThenBy(r => r.Id);
                     break;
                 default:
                     query = query.OrderBy(r => r.Id);

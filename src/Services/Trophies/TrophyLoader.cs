@@ -50,10 +50,10 @@ namespace AstroHybrid.App.Services.Trophies
             candidates.Add(Path.Combine(rootDirectory, "Build", "RunHybrid", "app0", "sce_sys", "trophy2", Path.GetFileName(entryName)));
             // Quotes around a pasted path are dropped. The value may name a game folder or a .zar
             // archive.
-            var directory = (gamePath ?? "").Trim().Trim('"');
-            if (directory.Length > 0 && Directory.Exists(directory))
+            var sourcePath = (gamePath ?? "").Trim().Trim('"');
+            if (sourcePath.Length > 0 && Directory.Exists(sourcePath))
             {
-                candidates.Add(Path.Combine(directory, "sce_sys", "trophy2", Path.GetFileName(entryName)));
+                candidates.Add(Path.Combine(sourcePath, "sce_sys", "trophy2", Path.GetFileName(entryName)));
             }
 
             IUcpSource source = null;
@@ -69,15 +69,15 @@ namespace AstroHybrid.App.Services.Trophies
 
             string archiveProblem = null;
             // The archive is tried only when no loose copy exists and a reader was supplied.
-            if (source == null && readArchiveEntry != null && File.Exists(directory) && string.Equals(Path.GetExtension(directory), ".zar", StringComparison.OrdinalIgnoreCase))
+            if (source == null && readArchiveEntry != null && File.Exists(sourcePath) && string.Equals(Path.GetExtension(sourcePath), ".zar", StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
-                    var bytes = readArchiveEntry(directory, entryName);
+                    var bytes = readArchiveEntry(sourcePath, entryName);
                     if (bytes != null)
                     {
                         source = new MemoryUcpSource(bytes);
-                        result.PackageSource = directory;
+                        result.PackageSource = sourcePath;
                     }
                 }
                 catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is UnauthorizedAccessException)

@@ -42,24 +42,24 @@ public sealed class TrophyPackage
         // Any package listing more than 1000 trophies is rejected.
         if (trophies.GetArrayLength() > 1000)
             throw new InvalidDataException("tropconf.json lists too many trophies.");
-        // Language tags come from entry names of the form "tropmeta_<tag>.json". The prefix is 9
-        // characters and ".json" is 5, so for "tropmeta_en-US.json" (19 characters) Substring(9,
-        // 19 - 14) gives "en-US".
         string defaultLanguage = root.TryGetProperty("defaultLanguage", out var dl) && dl.ValueKind == JsonValueKind.String
             ? dl.GetString() ?? ""
             : "";
-        package.NpCommunicationId = root.TryGetProperty("trophyNpCommId", out var npw) && npw.ValueKind == JsonValueKind.String
-            ? npw.GetString() ?? ""
+        package.NpCommunicationId = root.TryGetProperty("trophyNpCommId", out var npCommId) && npCommId.ValueKind == JsonValueKind.String
+            ? npCommId.GetString() ?? ""
             : "";
+        // Language tags come from entry names of the form "tropmeta_<tag>.json". The prefix is 9
+        // characters and ".json" is 5, so for "tropmeta_en-US.json" (19 characters) Substring(9,
+        // 19 - 14) gives "en-US".
         package.Languages = entries.Keys
             .Where(n => n.StartsWith("tropmeta_", StringComparison.Ordinal) && n.EndsWith(".json", StringComparison.Ordinal))
             .Select(n => n.Substring(9, n.Length - 14))
             .OrderBy(n => n, StringComparer.Ordinal)
             .ToList();
-        package.Language = new[] { languageTag, "en-US", defaultLanguage }
-            .FirstOrDefault(tag => !string.IsNullOrEmpty(tag) && entries.ContainsKey("tropmeta_" + tag + ".json")) ?? "";
         // The language is the first that has a tropmeta file, tried in this order: the requested
         // tag, then en-US, then the package default. If none has one, loading fails.
+        package.Language = new[] { languageTag, "en-US", defaultLanguage }
+            .FirstOrDefault(tag => !string.IsNullOrEmpty(tag) && entries.ContainsKey("tropmeta_" + tag + ".json")) ?? "";
         if (package.Language.Length == 0)
             throw new InvalidDataException("The trophy package has no texts for this language.");
 
@@ -141,7 +141,7 @@ public sealed class TrophyPackage
         // only up to 4 MiB.
         if (!_entries.TryGetValue("trop" + trophyId.ToString("D4", CultureInfo.InvariantCulture) + ".png", out var entry))
             return null;
-        try { return UcpReader.ReadEntry(_source, entry, 4 * 1024 * 1024); }
+        try { return UcpReader.ReadEntry(_source, entry, UcpReader.MaxIconBytes); }
         catch (Exception ex) when (ex is IOException or InvalidDataException or UnauthorizedAccessException) { return null; }
     }
 
@@ -153,7 +153,7 @@ public sealed class TrophyPackage
     {
         if (!_entries.TryGetValue(name, out var entry))
             throw new InvalidDataException("The trophy package has no " + name + ".");
-        var bytes = UcpReader.ReadEntry(_source, entry, 8 * 1024 * 1024);
+        var bytes = UcpReader.ReadEntry(_source, entry, UcpReader.MaxJsonBytes);
         try { return JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 64 }); }
         catch (JsonException ex) { throw new InvalidDataException(name + " is not valid JSON.", ex); }
     }
