@@ -93,7 +93,7 @@ namespace AstroHybrid.App.Models
         public int Rumble { get; set; } = 2;
 
         [JsonPropertyName("rumblepct")]
-        public int RumblePercent { get; set; } = -1;
+        public int RumblePercent { get; set; } = RumbleSetting.Unset;
 
         [JsonPropertyName("switchboost")]
         public bool SwitchBoost { get; set; } = true;
@@ -202,22 +202,22 @@ namespace AstroHybrid.App.Models
         public bool AutoCheckUpdates { get; set; } = true;
 
         [JsonPropertyName("trophyNotifications")]
-        public bool TrophyNotifications { get; set; } = true;
+        public bool TrophyNotifications { get; set; } = TrophyNotificationOptions.DefaultEnabled;
 
         [JsonPropertyName("trophyNotificationPosition")]
-        public string TrophyNotificationPosition { get; set; } = "top_right";
+        public string TrophyNotificationPosition { get; set; } = TrophyNotificationOptions.DefaultPosition;
 
         [JsonPropertyName("trophyNotificationDuration")]
-        public int TrophyNotificationDuration { get; set; } = 5;
+        public int TrophyNotificationDuration { get; set; } = TrophyNotificationOptions.DefaultDuration;
 
         [JsonPropertyName("trophyNotificationSize")]
-        public int TrophyNotificationSize { get; set; } = 100;
+        public int TrophyNotificationSize { get; set; } = TrophyNotificationOptions.DefaultSize;
 
         [JsonPropertyName("trophyNotificationSound")]
-        public bool TrophyNotificationSound { get; set; } = true;
+        public bool TrophyNotificationSound { get; set; } = TrophyNotificationOptions.DefaultSound;
 
         [JsonPropertyName("trophyNotificationVolume")]
-        public int TrophyNotificationVolume { get; set; } = 70;
+        public int TrophyNotificationVolume { get; set; } = TrophyNotificationOptions.DefaultVolume;
 
         public void NormalizeTrophyNotifications()
         {
@@ -228,16 +228,16 @@ namespace AstroHybrid.App.Models
         }
 
         /// <summary>
-        /// These values repeat the property initializers above and must be kept in step with them.
+        /// Puts back the same defaults as the property initializers above.
         /// </summary>
         public void ResetTrophyNotifications()
         {
-            TrophyNotifications = true;
-            TrophyNotificationPosition = "top_right";
-            TrophyNotificationDuration = 5;
-            TrophyNotificationSize = 100;
-            TrophyNotificationSound = true;
-            TrophyNotificationVolume = 70;
+            TrophyNotifications = TrophyNotificationOptions.DefaultEnabled;
+            TrophyNotificationPosition = TrophyNotificationOptions.DefaultPosition;
+            TrophyNotificationDuration = TrophyNotificationOptions.DefaultDuration;
+            TrophyNotificationSize = TrophyNotificationOptions.DefaultSize;
+            TrophyNotificationSound = TrophyNotificationOptions.DefaultSound;
+            TrophyNotificationVolume = TrophyNotificationOptions.DefaultVolume;
         }
 
         /// <summary>
