@@ -17,7 +17,8 @@ public class GameValidator
 {
     private readonly long _minEbootSize;
     private const string ExpectedTitleId = "PPSA21567";
-    private const string ExpectedVersion = "01.019.000"; /// <summary>
+    private const string ExpectedVersion = "01.019.000";
+    /// <summary>
     /// Game version known to crash. The launcher only warns about it; it never blocks the setup.
     /// </summary>
     public const string KnownBadVersion = "01.007.000";
@@ -176,15 +177,15 @@ public class GameValidator
             }
             if (prxCount == 0) return InvalidArchive(gameInfo, "No original .prx modules were found in 'sce_module'.");
 
-            var setup = "";
+            var paramJson = "";
             if (archive.Entries.TryGetValue("sce_sys/param.json", out var param))
             {
                 // The 16 MiB cap keeps a damaged entry from being read whole into memory.
                 if (param.Size > 16 * 1024 * 1024) return InvalidArchive(gameInfo, "sce_sys/param.json is unreasonably large.");
-                setup = System.Text.Encoding.UTF8.GetString(archive.ReadEntry(param, cancellationToken));
+                paramJson = System.Text.Encoding.UTF8.GetString(archive.ReadEntry(param, cancellationToken));
                 // An unparseable param.json is ignored. param.sfx, read next, overrides any title
                 // id or version it sets.
-                try { var values = GameSetup.ReadParamText(setup); gameInfo.TitleId = values.TitleId; gameInfo.Version = values.Version; }
+                try { var values = GameSetup.ReadParamText(paramJson); gameInfo.TitleId = values.TitleId; gameInfo.Version = values.Version; }
                 catch (Exception ex) when (ex is JsonException or InvalidOperationException) { }
             }
             if (archive.Entries.TryGetValue("param.sfx", out var sfx))
@@ -202,7 +203,7 @@ public class GameValidator
             }
             // A different title id still passes when the param.json text identifies the game.
             // Without that text, a different id always fails.
-            if (!string.IsNullOrEmpty(gameInfo.TitleId) && gameInfo.TitleId != ExpectedTitleId && (string.IsNullOrEmpty(setup) || !GameSetup.IsAstroBotMetadata(setup)))
+            if (!string.IsNullOrEmpty(gameInfo.TitleId) && gameInfo.TitleId != ExpectedTitleId && (string.IsNullOrEmpty(paramJson) || !GameSetup.IsAstroBotMetadata(paramJson)))
                 return InvalidArchive(gameInfo, $"This dump ({gameInfo.TitleId}) does not appear to be Astro Bot ({ExpectedTitleId} or another region of the same game).");
             // Maps the entry check's 0 to 100 onto 5 to 99 (0 gives 5, 50 gives 52, 100 gives 99),
             // leaving 100 for the final report.
@@ -250,20 +251,20 @@ public class GameValidator
                 return InvalidArchive(gameInfo, $"eboot.bin is too small ({FormatBytes(gameInfo.EbootSize)}). Expected at least {FormatBytes(_minEbootSize)}. This may be an incomplete dump.");
 
             // sce_sys/param.json is preferred over pkg_metadata/param.json.
-            var setupFile = listing.Entries.ContainsKey("sce_sys/param.json") ? "sce_sys/param.json" : listing.Entries.ContainsKey("pkg_metadata/param.json") ? "pkg_metadata/param.json" : null;
+            var paramFile = listing.Entries.ContainsKey("sce_sys/param.json") ? "sce_sys/param.json" : listing.Entries.ContainsKey("pkg_metadata/param.json") ? "pkg_metadata/param.json" : null;
             var identity = new List<string>();
-            if (setupFile != null) identity.Add(setupFile);
+            if (paramFile != null) identity.Add(paramFile);
             if (listing.Entries.TryGetValue("param.sfx", out var sfx) && !sfx.IsDirectory) identity.Add("param.sfx");
-            var setup = "";
+            var paramJson = "";
             if (identity.Count > 0)
             {
                 progress?.Report(new ArchiveProgress(50, "Reading the package's title information...", 0, 0));
                 // Only the title information files are extracted, not the whole package.
                 PackageReader.Extract(packagePath, identityDir, identity, null, null, cancellationToken);
-                if (setupFile != null)
+                if (paramFile != null)
                 {
-                    setup = File.ReadAllText(Path.Combine(identityDir, setupFile.Replace('/', Path.DirectorySeparatorChar)));
-                    try { var values = GameSetup.ReadParamText(setup); gameInfo.TitleId = values.TitleId; gameInfo.Version = values.Version; }
+                    paramJson = File.ReadAllText(Path.Combine(identityDir, paramFile.Replace('/', Path.DirectorySeparatorChar)));
+                    try { var values = GameSetup.ReadParamText(paramJson); gameInfo.TitleId = values.TitleId; gameInfo.Version = values.Version; }
                     catch (Exception ex) when (ex is JsonException or InvalidOperationException) { }
                 }
                 var sfxPath = Path.Combine(identityDir, "param.sfx");
@@ -273,7 +274,7 @@ public class GameValidator
             if (string.IsNullOrEmpty(gameInfo.TitleId) && listing.ContentId.Length >= 16) gameInfo.TitleId = listing.ContentId.Substring(7, 9).ToUpperInvariant();
             // Same rule as for archives: a different id passes only when the param.json text
             // identifies the game.
-            if (!string.IsNullOrEmpty(gameInfo.TitleId) && gameInfo.TitleId != ExpectedTitleId && (string.IsNullOrEmpty(setup) || !GameSetup.IsAstroBotMetadata(setup)))
+            if (!string.IsNullOrEmpty(gameInfo.TitleId) && gameInfo.TitleId != ExpectedTitleId && (string.IsNullOrEmpty(paramJson) || !GameSetup.IsAstroBotMetadata(paramJson)))
                 return InvalidArchive(gameInfo, $"This package or image ({gameInfo.TitleId}) does not appear to be Astro Bot ({ExpectedTitleId} or another region of the same game).");
             ApplyVersionStatus(gameInfo);
             gameInfo.IsValid = true;
@@ -308,9 +309,9 @@ public class GameValidator
             gameInfo.Version += " (not tested; features this version does not support turn themselves off)";
     }
 
-    private static (string TitleId, string Version) SetupParam(string gamePath)
+    private static (string TitleId, string Version) ReadParamOrEmpty(string gamePath)
     {
-        // Any failure reading the setup file yields empty values, so the param.sfx and folder-name
+        // Any failure reading param.json yields empty values, so the param.sfx and folder-name
         // fallbacks still run.
         try { return GameSetup.ReadParam(gamePath); }
         catch { return ("", ""); }
@@ -321,12 +322,12 @@ public class GameValidator
         // Any error here keeps whatever metadata was read so far, and validation carries on.
         try
         {
-            var (tid, ver) = SetupParam(gamePath);
+            var (tid, ver) = ReadParamOrEmpty(gamePath);
             if (!string.IsNullOrEmpty(tid)) gameInfo.TitleId = tid;
             if (!string.IsNullOrEmpty(ver)) gameInfo.Version = ver;
 
             var sfxPath = Path.Combine(gamePath, "param.sfx");
-            // param.sfx values override those taken from the setup file.
+            // param.sfx values override those taken from param.json.
             if (File.Exists(sfxPath))
             {
                 var content = File.ReadAllText(sfxPath);
@@ -378,12 +379,12 @@ public class GameValidator
     {
         string[] suffix = { "B", "KB", "MB", "GB", "TB" };
         int i = 0;
-        double dblSByte = bytes;
-        while (dblSByte >= 1024 && i < suffix.Length - 1)
+        double size = bytes;
+        while (size >= 1024 && i < suffix.Length - 1)
         {
-            dblSByte /= 1024;
+            size /= 1024;
             i++;
         }
-        return $"{dblSByte:F1} {suffix[i]}";
+        return $"{size:F1} {suffix[i]}";
     }
 }
