@@ -53,24 +53,24 @@ public sealed class ZArchiveReader : IDisposable
             var compressedOffset = Be64(footer, 0); var compressedSize = Be64(footer, 8);
             var offsetOffset = Be64(footer, 16); var offsetSize = Be64(footer, 24);
             var nameOffset = Be64(footer, 32); var nameSize = Be64(footer, 40);
-            var fileOffset = Be64(footer, 48); var fileSize2 = Be64(footer, 56);
+            var fileTableOffset = Be64(footer, 48); var fileTableSize = Be64(footer, 56);
             ValidateSection(compressedOffset, compressedSize, fileSize, "compressed data");
             ValidateSection(offsetOffset, offsetSize, fileSize, "offset table");
             ValidateSection(nameOffset, nameSize, fileSize, "name table");
-            ValidateSection(fileOffset, fileSize2, fileSize, "file table");
+            ValidateSection(fileTableOffset, fileTableSize, fileSize, "file table");
             ValidateSection(Be64(footer, 64), Be64(footer, 72), fileSize, "metadata directory");
             ValidateSection(Be64(footer, 80), Be64(footer, 88), fileSize, "metadata");
             // The table sizes must be whole multiples of their record sizes and stay under the
             // caps. This keeps the later (int) casts and allocations in range.
             if (offsetSize == 0 || offsetSize % OffsetRecordSize != 0 || offsetSize > MaxOffsetTableBytes) throw new InvalidDataException("The ZArchive offset table is malformed or too large.");
             if (nameSize > MaxNameTableBytes) throw new InvalidDataException("The ZArchive name table is unreasonably large.");
-            if (fileSize2 == 0 || fileSize2 % NodeSize != 0 || fileSize2 / NodeSize > MaxNodeCount) throw new InvalidDataException("The ZArchive file table is malformed or too large.");
+            if (fileTableSize == 0 || fileTableSize % NodeSize != 0 || fileTableSize / NodeSize > MaxNodeCount) throw new InvalidDataException("The ZArchive file table is malformed or too large.");
             var offsetCount = offsetSize / OffsetRecordSize;
             if (offsetCount > int.MaxValue) throw new InvalidDataException("The ZArchive offset table is too large.");
             var names = ReadExactly(stream, (long)nameOffset, (int)nameSize);
-            var files = ReadExactly(stream, (long)fileOffset, (int)fileSize2);
-            var nodes = new List<Node>((int)(fileSize2 / NodeSize));
-            for (int i = 0; i < files.Length; i += NodeSize) nodes.Add(new Node { NameAndType = Be32(files, i), First = Be32(files, i + 4), Second = Be32(files, i + 8), Third = Be32(files, i + 12) });
+            var fileTable = ReadExactly(stream, (long)fileTableOffset, (int)fileTableSize);
+            var nodes = new List<Node>((int)(fileTableSize / NodeSize));
+            for (int i = 0; i < fileTable.Length; i += NodeSize) nodes.Add(new Node { NameAndType = Be32(fileTable, i), First = Be32(fileTable, i + 4), Second = Be32(fileTable, i + 8), Third = Be32(fileTable, i + 12) });
             // Node 0 is always the root: a directory with no name.
             if (nodes[0].IsFile || nodes[0].NameOffset != InvalidNameOffset) throw new InvalidDataException("The ZArchive root directory is malformed.");
             var records = ReadOffsetRecords(stream, offsetOffset, (int)offsetCount); var entries = BuildEntries(names, nodes);
@@ -253,7 +253,7 @@ public sealed class ZArchiveReader : IDisposable
     /// </summary>
     private static void ValidateSection(ulong offset, ulong size, ulong fileSize, string name)
     { if (offset > fileSize || size > fileSize - offset) throw new InvalidDataException("The ZArchive " + name + " section lies outside the file."); }
-    private static long ToLong(ulong value, string description) { if (value > 0x7fffffffffffffffUL) throw new InvalidDataException("The ZArchive " + description + " is too large."); return (long)value; }
+    private static long ToLong(ulong value, string description) { if (value > (ulong)long.MaxValue) throw new InvalidDataException("The ZArchive " + description + " is too large."); return (long)value; }
     private static ulong CheckedAdd(ulong left, ulong right, string description) { if (left > ulong.MaxValue - right) throw new InvalidDataException("The ZArchive " + description + " overflows."); return left + right; }
     /// <summary>
     /// All footer and table fields are big-endian.
