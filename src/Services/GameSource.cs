@@ -85,8 +85,8 @@ namespace AstroHybrid.App.Services
                 ArchiveEntry eboot;
                 if (!reader.Entries.TryGetValue("eboot.bin", out eboot) || eboot.IsDirectory)
                     throw new InvalidDataException("eboot.bin not found in the selected ZArchive.");
-                // ZArchive directory keys carry a trailing slash. The package listing keys at 148
-                // do not. data/ is required but its contents are never extracted.
+                // ZArchive directory keys carry a trailing slash. The package listing keys (see
+                // PackageSetupPaths) do not. data/ is required but its contents are never extracted.
                 if (!reader.Entries.ContainsKey("sce_module/") || !reader.Entries.ContainsKey("sce_sys/") || !reader.Entries.ContainsKey("data/"))
                     throw new InvalidDataException("The ZArchive is missing sce_module, sce_sys, or data.");
 
@@ -169,7 +169,7 @@ namespace AstroHybrid.App.Services
                     throw new InvalidDataException("The package or image is missing " + required + ".");
             }
             // sce_sys is passed as a directory and extracted whole. With these two seeds, a count
-            // of 2 at 164 means no module was added.
+            // of 2 below means no module was added.
             var paths = new List<string> { "eboot.bin", "sce_sys" };
             foreach (PackageReader.Entry entry in listing.Entries.Values)
             {
