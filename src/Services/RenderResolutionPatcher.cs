@@ -185,8 +185,6 @@ internal static class RenderResolutionPatcher
                 {
                     match = Array.IndexOf(buffer, site.Signature[0], match, limit - match);
                     if (match < 0) break;
-                    // Resuming at the next byte counts overlapping matches separately.
-                    var next = match + 1;
                     if (site.Matches(buffer, match))
                     {
                         offsets[site].Add(bufferStart + match);
@@ -194,7 +192,8 @@ internal static class RenderResolutionPatcher
                         // file has been scanned.
                         if (offsets[site].Count > site.Count) throw Unsupported(mode, site, "more");
                     }
-                    match = next;
+                    // Resuming at the next byte counts overlapping matches separately.
+                    match++;
                 }
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -164,12 +165,12 @@ namespace AstroHybrid.App.Services
             return state;
         }
 
-        private async Task<System.Collections.Generic.List<GitHubRelease>> FetchReleasesAsync()
+        private async Task<List<GitHubRelease>> FetchReleasesAsync()
         {
             var response = await _httpClient.GetStringAsync(GitHubApiUrl);
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
-            return JsonSerializer.Deserialize<System.Collections.Generic.List<GitHubRelease>>(response, options)
-                ?? new System.Collections.Generic.List<GitHubRelease>();
+            return JsonSerializer.Deserialize<List<GitHubRelease>>(response, options)
+                ?? new List<GitHubRelease>();
         }
 
         private GitHubAsset FindLauncherAsset(GitHubRelease release)
