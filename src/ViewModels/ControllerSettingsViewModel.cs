@@ -80,7 +80,7 @@ namespace AstroHybrid.App.ViewModels
             {
                 // Only 1 means Xbox. Anything else, for example -1 or 2, stores 0 (PlayStation),
                 // so the file never holds a prompt style without a label.
-                int clamped = value == 1 ? 1 : 0;
+                int clamped = value == ControllerPrompts.Xbox ? ControllerPrompts.Xbox : ControllerPrompts.PlayStation;
                 if (_mainViewModel.Settings.ControllerPrompts != clamped)
                 {
                     _mainViewModel.Settings.ControllerPrompts = clamped;
@@ -91,7 +91,7 @@ namespace AstroHybrid.App.ViewModels
         }
 
         // Index 5 is the Keyboard & Mouse entry of ControllerLabels
-        public bool IsKeyboardMode => ControllerIndex == 5;
+        public bool IsKeyboardMode => ControllerIndex == KeyBindings.KeyboardControllerIndex;
 
         private ObservableCollection<KeyBindingRow> _keyRows;
 

@@ -63,7 +63,7 @@ namespace AstroHybrid.App.ViewModels
         }
 
         public string[] ResolutionLabels => ResolutionDisplayOrder
-            .Select(i => AppSettings.ResolutionPresets[i].Item3)
+            .Select(i => AppSettings.ResolutionPresets[i].Label)
             .ToArray();
 
         public int ResolutionIndex
@@ -73,7 +73,7 @@ namespace AstroHybrid.App.ViewModels
                 var index = System.Array.IndexOf(ResolutionDisplayOrder, _mainViewModel.Settings.Size);
                 // A stored Size that is not in the list shows the entry for Size 2, which is
                 // position 3.
-                return index < 0 ? System.Array.IndexOf(ResolutionDisplayOrder, 2) : index;
+                return index < 0 ? System.Array.IndexOf(ResolutionDisplayOrder, AppSettings.DefaultResolutionIndex) : index;
             }
             set
             {
@@ -608,8 +608,8 @@ namespace AstroHybrid.App.ViewModels
             get
             {
                 var hardware = _mainViewModel.HardwareInfo;
-                // A non-zero Item4 means the auto choice would turn frame generation on.
-                var resolved = hardware != null ? _mainViewModel.BestSettingsFor(hardware).Item4 : 0;
+                // A non-zero FrameGenMode means the auto choice would turn frame generation on.
+                var resolved = hardware != null ? _mainViewModel.BestSettingsFor(hardware).FrameGenMode : 0;
                 var labels = new List<string>
                 {
                     $"Auto - {(resolved != 0 ? "on, reaches the target below" : "off")}",

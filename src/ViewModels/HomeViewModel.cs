@@ -64,17 +64,17 @@ namespace AstroHybrid.App.ViewModels
                 var idx = _mainViewModel.Settings.Size;
                 // An out-of-range preset index shows a fixed fallback instead of throwing.
                 if (idx < 0 || idx >= AppSettings.ResolutionPresets.Length) return "1920 × 1080";
-                return AppSettings.ResolutionPresets[idx].Item3.Replace(" x ", " × ");
+                return AppSettings.ResolutionPresets[idx].Label.Replace(" x ", " × ");
             }
         }
 
         private string BuildGraphicsConfigString()
         {
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
 
             int sizeIdx = _mainViewModel.Settings.Size;
             if (sizeIdx >= 0 && sizeIdx < AppSettings.ResolutionPresets.Length)
-                parts.Add(AppSettings.ResolutionPresets[sizeIdx].Item4);
+                parts.Add(AppSettings.ResolutionPresets[sizeIdx].RunName);
 
             if (_mainViewModel.Settings.Ultrawide)
                 parts.Add(_mainViewModel.Settings.IsSuperUltrawideSize ? "32:9 Ultrawide" : "21:9 Ultrawide");

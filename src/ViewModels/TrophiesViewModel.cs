@@ -180,7 +180,7 @@ public class TrophiesViewModel : ViewModelBase
             // Snaps to steps of 5 before normalizing. Math.Round rounds halves to even, so 42.5
             // becomes 8.5, then 8, then 40.
             _main.Settings.TrophyNotificationVolume =
-                TrophyNotificationOptions.NormalizeVolume((int)(Math.Round(value / 5d) * 5d));
+                TrophyNotificationOptions.NormalizeVolume((int)(Math.Round(value / TrophyNotificationOptions.VolumeStep) * TrophyNotificationOptions.VolumeStep));
             SettingsChanged();
         }
     }
