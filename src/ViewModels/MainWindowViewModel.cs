@@ -338,10 +338,7 @@ namespace AstroHybrid.App.ViewModels
 
             try
             {
-                int exitCode;
-                if (Settings.FrameGenMode != 0) exitCode = await _launcherService.LaunchGameAsync(Settings, HardwareInfo);
-                else if (Settings.Upscale != 0) exitCode = await _launcherService.LaunchGameAsync(Settings, HardwareInfo);
-                else exitCode = await _launcherService.LaunchGameAsync(Settings, HardwareInfo);
+                int exitCode = await _launcherService.LaunchGameAsync(Settings, HardwareInfo);
 
                 StatusMessage = exitCode == 0 ? "Game exited normally" : string.Format("Game exited with code {0}", exitCode);
 
@@ -371,7 +368,7 @@ namespace AstroHybrid.App.ViewModels
             Settings.LowLatency = preset.LowLatency;
             Settings.UpscaleAuto = true; Settings.FrameGenAuto = true;
             // Keeps the legacy rumble index in step with the 70 percent value.
-            Settings.Controller = 0; Settings.RumblePercent = 70; Settings.Rumble = AstroHybrid.App.Services.RumbleSetting.ToLegacyIndex(70);
+            Settings.Controller = 0; Settings.RumblePercent = 70; Settings.Rumble = RumbleSetting.ToLegacyIndex(70);
             // Fields are changed in place, which does not run the auto-save in OnPropertyChanged,
             // so the save is explicit.
             _settingsManager.Save(Settings);
@@ -527,7 +524,7 @@ namespace AstroHybrid.App.ViewModels
             }
             else return null;
 
-            var info = await new AstroHybrid.App.Services.GameValidator(100000000L)
+            var info = await new GameValidator(100000000L)
                 .ValidateGameDumpAsync(selected, null, System.Threading.CancellationToken.None);
             if (!info.IsValid)
             {
@@ -655,7 +652,7 @@ namespace AstroHybrid.App.ViewModels
         /// </summary>
         private (int Size, bool Ultrawide, int Upscale, int FrameGenMode, int FrameGenTarget, bool LowLatency) PickBestSettings(HardwareInfo pc)
         {
-            int size = 2; bool ultrawide = false;
+            int size = AppSettings.DefaultResolutionIndex; bool ultrawide = false;
             // A zero height would divide by zero, so an unknown screen is treated as 16:9.
             double aspect = pc.ScreenHeight > 0 ? (double)pc.ScreenWidth / pc.ScreenHeight : 16.0 / 9.0;
             // Example: 5120x1440 has aspect 3.56 and gets preset 6. 3440x1440 has 2.39, falls to
@@ -1017,8 +1014,8 @@ namespace AstroHybrid.App.ViewModels
             {
                 // A null game version counts as empty and gets the general advice instead of the
                 // 01.007.000 advice.
-                string who = gameVersion ?? "";
-                string advice = who.StartsWith("01.007.000")
+                string version = gameVersion ?? "";
+                string advice = version.StartsWith("01.007.000")
                     ? "Your dump is game version 01.007.000, which is known to crash this way. "
                     + "Please update the dump to 01.019.000 and run 'Repair Installation'."
                     : "This is known from game version 01.007.000; 01.019.000 is recommended. "
