@@ -89,8 +89,8 @@ namespace AstroHybrid.App.Services
                 // strings become null, which Display shows as a dash.
                 var pair = new string[2];
                 string[] stored;
-                string[] source = null != settings.KeyBindings
-                    ? settings.KeyBindings.TryGetValue(action.Control, out stored) && null != stored
+                string[] source = settings.KeyBindings != null
+                    ? settings.KeyBindings.TryGetValue(action.Control, out stored) && stored != null
                         ? stored
                         : Array.Empty<string>()
                     : action.Defaults;
@@ -106,7 +106,7 @@ namespace AstroHybrid.App.Services
 
         public static void WriteFile(string runHybridPath, AppSettings settings)
         {
-            var lines = new System.Collections.Generic.List<string>
+            var lines = new List<string>
             {
                 "# Written by AstroHybrid.exe (Controller page); changes here are overwritten at launch."
             };
@@ -116,7 +116,7 @@ namespace AstroHybrid.App.Services
                 string[] keys = binding.Value;
                 // Null slots write nothing, and a control with two keys writes two lines with the
                 // same name.
-                foreach (string key in keys.Where(k => null != k))
+                foreach (string key in keys.Where(k => k != null))
                 {
                     lines.Add(binding.Key + "=" + key);
                 }
