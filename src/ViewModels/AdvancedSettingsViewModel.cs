@@ -235,7 +235,7 @@ namespace AstroHybrid.App.ViewModels
         public string MotionNote =>
             "Enables accelerometer/gyroscope input for shake and tilt moves. Disable if your controller doesn't have motion sensors.";
 
-        public string TriggerNote2 =>
+        public string TriggerStateNote =>
             "Enables DualSense trigger effect state reporting. The game ignores L2/R2 without it.";
 
         public string SkipIntroNote =>
