@@ -13,10 +13,10 @@ namespace AstroHybrid.App.Services
         public const string FileName = "prompts.bin";
 
         /// <summary>
-        /// Number is the binding name looked up. Sibling names a texture whose round button is
+        /// Binding is the binding name looked up. Sibling names a texture whose round button is
         /// pasted over this one's badges.
         /// </summary>
-        private static readonly (string File, string Number, string? Sibling)[] Assets =
+        private static readonly (string File, string Binding, string? Sibling)[] Assets =
         {
             ("ui_buuton_ps5_cross.gnfp", "Cross", null), ("nx_ui_btn_shapes_cross.gnfp", "Cross", null),
             ("nx_ui_btn_shapes_cross_2.gnfp", "Cross", null), ("ui_buuton_1.gnfp", "Cross", null),
@@ -59,30 +59,30 @@ namespace AstroHybrid.App.Services
             // Only successful reads are cached, so a missing or wrongly sized file is asked for
             // again on each lookup. Only files of exactly 0x20000 bytes are used.
             byte[]? Source(string name)
-                => sources.TryGetValue(name, out byte[]? done) ? done
+                => sources.TryGetValue(name, out byte[]? cached) ? cached
                    : readGameFile(Folder + name) is { Length: 0x20000 } data ? sources[name] = data : null;
 
-            var entries = new List<(byte[] wanted, byte[] background)>();
-            foreach ((string name, string numberName, string? sibling) in Assets)
+            var entries = new List<(byte[] original, byte[] redrawn)>();
+            foreach ((string name, string binding, string? sibling) in Assets)
             {
-                byte[]? payload = Source(name);
-                string? numbered = bindings.TryGetValue(numberName, out var keys)
+                byte[]? textureFile = Source(name);
+                string? boundKey = bindings.TryGetValue(binding, out var keys)
                     ? keys.FirstOrDefault(key => key != null) : null;
                 // A button with no readable texture or no non-null key is skipped rather than
                 // failing the table.
-                if (payload == null || numbered == null) continue;
+                if (textureFile == null || boundKey == null) continue;
 
                 byte[]? siblingData = sibling == null ? null : Source(sibling);
                 // A button that needs a sibling's round template is dropped when the sibling
                 // cannot be read.
                 if (sibling != null && siblingData == null) continue;
 
-                var reading = new byte[Header];
-                // Payload is both the offset and the length, so this takes bytes 0x10000 to
-                // 0x1FFFF, the second half of the file. Each entry keeps the untouched texture
-                // next to the redrawn one.
-                System.Buffer.BlockCopy(payload, Payload, reading, 0, Payload);
-                entries.Add((reading, Draw(reading, Label(numbered), siblingData)));
+                var original = new byte[Payload];
+                // The payload follows the header, so this takes bytes 0x10000 to 0x1FFFF, the
+                // second half of the file. Each entry keeps the untouched texture next to the
+                // redrawn one.
+                System.Buffer.BlockCopy(textureFile, Header, original, 0, Payload);
+                entries.Add((original, Draw(original, Label(boundKey), siblingData)));
             }
 
             if (entries.Count == 0)
@@ -101,11 +101,11 @@ namespace AstroHybrid.App.Services
             output.Write(Magic);
             output.Write(Version);
             output.Write((uint)entries.Count);
-            output.Write((uint)Header);
-            foreach ((byte[] wanted, byte[] background) in entries)
+            output.Write((uint)Payload);
+            foreach ((byte[] original, byte[] redrawn) in entries)
             {
-                output.Write(wanted);
-                output.Write(background);
+                output.Write(original);
+                output.Write(redrawn);
             }
             return entries.Count;
         }
@@ -137,8 +137,8 @@ namespace AstroHybrid.App.Services
         {
             // After Deswizzle the blocks are in row order. EncodeChanged patches this buffer in
             // place, and Swizzle puts it back in the game's order.
-            byte[] tiled = Deswizzle(payload);
-            byte[] before = Decode(tiled);
+            byte[] linear = Deswizzle(payload);
+            byte[] before = Decode(linear);
             // before stays untouched so EncodeChanged can tell which blocks were drawn on.
             byte[] image = (byte[])before.Clone();
 
@@ -146,9 +146,9 @@ namespace AstroHybrid.App.Services
             {
                 // The sibling's round button, its glyph erased, goes over each badge and the
                 // label is drawn on that.
-                var whole = new byte[Header];
-                System.Buffer.BlockCopy(roundTemplateFile, Payload, whole, 0, Payload);
-                Template template = RoundTemplate(Decode(Deswizzle(whole)));
+                var templatePayload = new byte[Payload];
+                System.Buffer.BlockCopy(roundTemplateFile, Header, templatePayload, 0, Payload);
+                Template template = RoundTemplate(Decode(Deswizzle(templatePayload)));
                 foreach (Box box in MakeRound(image, template))
                     WriteLabel(image, box, label, template.Fg);
             }
@@ -168,8 +168,8 @@ namespace AstroHybrid.App.Services
                 foreach ((Box box, byte[] _) in badges)
                     WriteLabel(image, box, label, fg);
             }
-            EncodeChanged(tiled, before, image);
-            return Swizzle(tiled);
+            EncodeChanged(linear, before, image);
+            return Swizzle(linear);
         }
 
         /// <summary>
@@ -182,8 +182,7 @@ namespace AstroHybrid.App.Services
             // and bits 0-1 of x to bits 6-7, then y and x alternate up to bit 15. Every offset
             // below 0x10000 is hit once, so Swizzle and Deswizzle are exact inverses. Block (1,0)
             // lands at 0x40 and block (0,1) at 0x10.
-            return 0
-                ^ ((x << 6) & 0xC0) ^ ((x << 7) & 0x200) ^ ((x << 8) & 0x800)
+            return ((x << 6) & 0xC0) ^ ((x << 7) & 0x200) ^ ((x << 8) & 0x800)
                 ^ ((x << 9) & 0x2000) ^ ((x << 10) & 0x8000)
                 ^ ((y << 4) & 0x30) ^ ((y << 6) & 0x100) ^ ((y << 7) & 0x400)
                 ^ ((y << 8) & 0x1000) ^ ((y << 9) & 0x4000);
@@ -338,8 +337,8 @@ namespace AstroHybrid.App.Services
         {
             // Semi-axes are at least 1, so a box one or two texels wide does not divide by zero.
             // With w = 21 the centre is 10, and x = 20 gives 1.
-            double a = System.Math.Max((w - 1) / 2.0, 1), k = System.Math.Max((h - 1) / 2.0, 1);
-            double dx = (x - (w - 1) / 2.0) / a, dy = (y - (h - 1) / 2.0) / k;
+            double a = System.Math.Max((w - 1) / 2.0, 1), b = System.Math.Max((h - 1) / 2.0, 1);
+            double dx = (x - (w - 1) / 2.0) / a, dy = (y - (h - 1) / 2.0) / b;
             return System.Math.Sqrt(dx * dx + dy * dy);
         }
 
@@ -518,7 +517,7 @@ namespace AstroHybrid.App.Services
             var template = new Template { Width = x1 - x0 + 1, Height = y1 - y0 + 1, Solid = box.W, Fg = fg };
             template.Crop = new byte[template.Width * template.Height * 4];
             for (int y = 0; y < template.Height; y++)
-                System.Buffer.BlockCopy(rgba, ((y0 + y) * 256 + x0) * 4, template.Crop, y * template.Width * 4, template.Width * 4);
+                System.Buffer.BlockCopy(rgba, ((y0 + y) * Side + x0) * 4, template.Crop, y * template.Width * 4, template.Width * 4);
             return template;
         }
 
@@ -533,7 +532,7 @@ namespace AstroHybrid.App.Services
                 // The badge plus 16% of its larger side around it is cleared to transparent black
                 // before the paste. A 64-texel side clears 10 more texels each way.
                 for (int y = System.Math.Max(0, box.Y0 - pad); y <= System.Math.Min(255, box.Y1 + pad); y++)
-                    System.Array.Clear(rgba, (y * 256 + System.Math.Max(0, box.X0 - pad)) * 4,
+                    System.Array.Clear(rgba, (y * Side + System.Math.Max(0, box.X0 - pad)) * 4,
                         (System.Math.Min(255, box.X1 + pad) - System.Math.Max(0, box.X0 - pad) + 1) * 4);
 
                 int size = System.Math.Min(box.W, box.H);
@@ -550,8 +549,8 @@ namespace AstroHybrid.App.Services
                     for (int dx = 0; dx < sw; dx++)
                     {
                         int x = left + dx, y = top + dy;
-                        if (x < 0 || y < 0 || x >= 256 || y >= 256) continue;
-                        int source = (dy * sw + dx) * 4, p = (y * 256 + x) * 4;
+                        if (x < 0 || y < 0 || x >= Side || y >= Side) continue;
+                        int source = (dy * sw + dx) * 4, p = (y * Side + x) * 4;
                         double alpha = sized[source + 3] / 255.0;
                         for (int ch = 0; ch < 3; ch++) rgba[p + ch] = (byte)(sized[source + ch] * alpha + rgba[p + ch] * (1 - alpha));
                         // Alpha only rises, so the pasted button is never fainter than what was
@@ -668,7 +667,7 @@ namespace AstroHybrid.App.Services
                 // The width is at most 0.66 of the height, so the two semicircular ends never
                 // overlap.
                 float x = (w - width) / 2f, y = (h - height) / 2f;
-                float stroke = System.Math.Max(1f, (float)System.Math.Round((double)(System.Math.Min(width, height) / 9f)));
+                float stroke = System.Math.Max(1f, (float)System.Math.Round(System.Math.Min(width, height) / 9f));
 
                 using var body = new System.Drawing.Drawing2D.GraphicsPath();
                 float arc = width / 2f;
@@ -737,21 +736,21 @@ namespace AstroHybrid.App.Services
 
             var data = target.LockBits(new System.Drawing.Rectangle(0, 0, newW, newH),
                 System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
-            var result0 = new byte[newW * newH * 4];
-            for (int y = 0; y < newH; y++) System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, result0, y * newW * 4, newW * 4);
+            var resized = new byte[newW * newH * 4];
+            for (int y = 0; y < newH; y++) System.Runtime.InteropServices.Marshal.Copy(data.Scan0 + y * data.Stride, resized, y * newW * 4, newW * 4);
             target.UnlockBits(data);
 
             var result = new byte[newW * newH * 4];
             for (int at = 0; at < newW * newH; at++)
             {
-                int alpha = result0[at * 4 + 3];
+                int alpha = resized[at * 4 + 3];
                 result[at * 4 + 3] = (byte)alpha;
                 // Fully transparent texels stay all zero. The others are divided back by alpha and
                 // clamped, because rounding can push a channel past 255.
                 if (alpha == 0) continue;
-                result[at * 4] = (byte)System.Math.Min(255, result0[at * 4 + 2] * 255 / alpha);
-                result[at * 4 + 1] = (byte)System.Math.Min(255, result0[at * 4 + 1] * 255 / alpha);
-                result[at * 4 + 2] = (byte)System.Math.Min(255, result0[at * 4] * 255 / alpha);
+                result[at * 4] = (byte)System.Math.Min(255, resized[at * 4 + 2] * 255 / alpha);
+                result[at * 4 + 1] = (byte)System.Math.Min(255, resized[at * 4 + 1] * 255 / alpha);
+                result[at * 4 + 2] = (byte)System.Math.Min(255, resized[at * 4] * 255 / alpha);
             }
             return result;
         }
