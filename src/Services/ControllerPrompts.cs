@@ -732,12 +732,12 @@ namespace AstroHybrid.App.Services
                 }
                 using (JsonDocument document = JsonDocument.Parse(File.ReadAllText(path)))
                 {
-                    JsonElement root;
-                    if (!document.RootElement.TryGetProperty("files", out root) || root.ValueKind != JsonValueKind.Object)
+                    JsonElement filesObject;
+                    if (!document.RootElement.TryGetProperty("files", out filesObject) || filesObject.ValueKind != JsonValueKind.Object)
                     {
                         return files;
                     }
-                    foreach (JsonProperty property in root.EnumerateObject())
+                    foreach (JsonProperty property in filesObject.EnumerateObject())
                     {
                         if (property.Value.ValueKind == JsonValueKind.String)
                         {
@@ -884,9 +884,8 @@ namespace AstroHybrid.App.Services
         /// </summary>
         internal static byte[] Deswizzle(byte[] tiled)
         {
-            const int width = 1;
+            const int widthInBlocks = 1;
             const int heightInBlocks = 1;
-            int widthInBlocks = width;
             byte[] linear = new byte[BlockElements * heightInBlocks * BlockElements * ElementBytes];
             for (int y = 0; y < heightInBlocks * BlockElements; y++)
             {
@@ -912,9 +911,8 @@ namespace AstroHybrid.App.Services
         /// </summary>
         internal static byte[] Swizzle(byte[] linear)
         {
-            const int width = 1;
+            const int widthInBlocks = 1;
             const int heightInBlocks = 1;
-            int widthInBlocks = width;
             byte[] tiled = new byte[widthInBlocks * ((heightInBlocks + BlockElements - 1) / BlockElements) * 65536];
             for (int y = 0; y < heightInBlocks * BlockElements; y++)
             {
@@ -941,12 +939,11 @@ namespace AstroHybrid.App.Services
             // 14. Bits 0–3 stay zero, so every offset is a multiple of the 16-byte element. For
             // example, (1,0) gives 64, (0,1) gives 16, (4,0) gives 512 and (63,63) gives 65520, so
             // the 4096 elements fill the 64 KB tile exactly once.
-            return 0
-                ^ (((x << 6) & 0xC0)) ^ (((x << 7) & 0x200))
-                ^ (((x << 8) & 0x800)) ^ (((x << 9) & 0x2000))
-                ^ (((x << 10) & 0x8000)) ^ (((y << 4) & 0x30))
-                ^ (((y << 6) & 0x100)) ^ (((y << 7) & 0x400))
-                ^ (((y << 8) & 0x1000)) ^ (((y << 9) & 0x4000));
+            return ((x << 6) & 0xC0) ^ ((x << 7) & 0x200)
+                ^ ((x << 8) & 0x800) ^ ((x << 9) & 0x2000)
+                ^ ((x << 10) & 0x8000) ^ ((y << 4) & 0x30)
+                ^ ((y << 6) & 0x100) ^ ((y << 7) & 0x400)
+                ^ ((y << 8) & 0x1000) ^ ((y << 9) & 0x4000);
         }
 
         /// <summary>
