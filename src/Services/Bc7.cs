@@ -41,17 +41,17 @@ namespace AstroHybrid.App.Services
             }
 
             int subsets = Modes[mode, 0];
-            int pbits = Modes[mode, 1];
+            int partitionBits = Modes[mode, 1];
             int rotationBits = Modes[mode, 2];
             int indexSelBits = Modes[mode, 3];
             int colorBits = Modes[mode, 4];
             int alphaBits = Modes[mode, 5];
-            int pIndexBits = Modes[mode, 6];
+            int endpointPBits = Modes[mode, 6];
             int sharedPBits = Modes[mode, 7];
             int ibits = Modes[mode, 8];
             int ibits2 = Modes[mode, 9];
 
-            int partition = reader.Take(pbits);
+            int partition = reader.Take(partitionBits);
             int rotation = reader.Take(rotationBits);
             int selection = reader.Take(indexSelBits);
 
@@ -72,7 +72,7 @@ namespace AstroHybrid.App.Services
 
             int colorStored = colorBits;
             int alphaStored = alphaBits;
-            if (pIndexBits != 0)
+            if (endpointPBits != 0)
             {
                 for (int e = 0; e < endpointCount; e++)
                 {
