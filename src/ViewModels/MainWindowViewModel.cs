@@ -798,7 +798,7 @@ namespace AstroHybrid.App.ViewModels
         /// </summary>
         private string DescribeExitFailure(int exitCode)
         {
-            string fromLog = null;
+            string explanation = null;
             // The error log is scanned before the output log.
             foreach (var name in new[] { "hybrid-run.err.log", "hybrid-run.out.log" })
             {
@@ -806,12 +806,12 @@ namespace AstroHybrid.App.ViewModels
                 {
                     string logPath = Path.Combine(_rootDirectory, "Logs", name);
                     if (!File.Exists(logPath)) continue;
-                    bool specific;
+                    bool wholeMessage;
                     // Settings.GameVersion selects the advice for the asset-loader crash.
-                    var hint = HintFromLog(ReadCrashLogSample(logPath), Settings.GameVersion, out specific);
+                    var hint = HintFromLog(ReadCrashLogSample(logPath), Settings.GameVersion, out wholeMessage);
                     if (hint == null) continue;
-                    if (specific) return hint; // a self-contained hint replaces the whole message
-                    fromLog = hint;
+                    if (wholeMessage) return hint; // a self-contained hint replaces the whole message
+                    explanation = hint;
                 }
                 catch (IOException) { continue; /* log still open/locked; try the next one */ }
                 catch (UnauthorizedAccessException) { continue; /* same */ }
@@ -820,14 +820,14 @@ namespace AstroHybrid.App.ViewModels
                 break;
             }
             // Without a log hint, fall back to the explanation of the exit code.
-            if (string.IsNullOrEmpty(fromLog))
-                fromLog = DescribeKnownExitCode(exitCode, Path.Combine(_rootDirectory, "Build", "RunHybrid"));
+            if (string.IsNullOrEmpty(explanation))
+                explanation = DescribeKnownExitCode(exitCode, Path.Combine(_rootDirectory, "Build", "RunHybrid"));
             // An empty result tells the caller to show no dialog at all.
-            if (string.IsNullOrEmpty(fromLog)) return "";
+            if (string.IsNullOrEmpty(explanation)) return "";
 
             return string.Format(
                 "Astro Bot exited with code {0}.\n\n{1}\n\nLogs are in Logs\\hybrid-run.out.log and Logs\\hybrid-run.err.log (or use 'Export Support Logs' on the Installation page).",
-                exitCode, fromLog);
+                exitCode, explanation);
         }
 
         /// <summary>
