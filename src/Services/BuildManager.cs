@@ -213,14 +213,7 @@ public class BuildManager
     private bool VerifyRunHybridOutput()
     {
         var runDir = Path.Combine(_rootDirectory, "Build", "RunHybrid");
-        var requiredFiles = new[]
-        {
-            "AstroBot.exe", "kyty_gpu.dll", "astrohybrid_host.dll", "u59-preset.cmd",
-            @"libs\libc.prx", @"libs\libkernel.prx", @"libs\libScePad.prx",
-            @"libs\libSceAgc.prx", @"libs\libSceAgcDriver.prx", @"libs\libSceVideoOut.prx",
-        };
-
-        foreach (var f in requiredFiles)
+        foreach (var f in InstallationManager.RequiredFiles)
         {
             if (!File.Exists(Path.Combine(runDir, f)))
             {
